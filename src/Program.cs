@@ -268,7 +268,9 @@ namespace AliceSetup
             string vbsPath = Path.Combine(installDir, "launch.vbs");
             string uninstBat = Path.Combine(installDir, "uninstall.bat");
 
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            Type shellType = null;
+            // Mono has no COM activation and throws here, where .NET Framework returns null.
+            try { shellType = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { /* 无 COM 环境 */ }
             // Without the WScript.Shell COM class, no shortcuts are created and the install still
             // counts as successful.
             if (shellType == null) return;
