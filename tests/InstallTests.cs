@@ -13,6 +13,7 @@ namespace AliceSetup.Tests
     public class InstallTests : IDisposable
     {
         private readonly string _home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "alice-" + Guid.NewGuid().ToString("N"))).FullName;
+        private string _stdout, _stderr;
 
         private string InstallDir { get { return Path.Combine(_home, ".local", "share", "AliceDesk"); } }
         private string Runtime { get { return Path.Combine(InstallDir, "node_modules", "electron", "dist", "electron.exe"); } }
@@ -20,7 +21,7 @@ namespace AliceSetup.Tests
         public void Dispose() { try { Directory.Delete(_home, true); } catch { } }
 
         // The built installer under mono, with HOME in the temp folder; a started runtime shares its stdout.
-        private int RunSetup(string args, out string stdout, out string stderr)
+        private int RunSetup(string args)
         {
             var si = new ProcessStartInfo("mono", "\"" + typeof(SetupForm).Assembly.Location + "\" " + args)
             {
@@ -37,8 +38,8 @@ namespace AliceSetup.Tests
                 bool ended = p.WaitForExit(60000) && outText.Wait(30000) && errText.Wait(5000);
                 if (!ended) p.Kill();
                 Assert.True(ended, "setup did not end");
-                stdout = outText.Result;
-                stderr = errText.Result;
+                _stdout = outText.Result;
+                _stderr = errText.Result;
                 return p.ExitCode;
             }
         }
@@ -59,10 +60,9 @@ namespace AliceSetup.Tests
         [Fact]
         public void SilentInstallUnpacksRuntimeWithoutLaunching()
         {
-            string stdout, stderr;
-            Assert.Equal(0, RunSetup("/s /nolaunch", out stdout, out stderr));
+            Assert.Equal(0, RunSetup("/s /nolaunch"));
             Assert.True(File.Exists(Runtime));
-            Assert.DoesNotContain("electron stand-in", stdout);
+            Assert.DoesNotContain("electron stand-in", _stdout);
         }
 
         [Fact]
@@ -70,17 +70,15 @@ namespace AliceSetup.Tests
         {
             Directory.CreateDirectory(Path.GetDirectoryName(InstallDir));
             File.WriteAllText(InstallDir, "not a folder");
-            string stdout, stderr;
-            Assert.Equal(1, RunSetup("--silent", out stdout, out stderr));
-            Assert.Contains("AliceDesk", stderr);
+            Assert.Equal(1, RunSetup("--silent"));
+            Assert.Contains("AliceDesk", _stderr);
         }
 
         [Fact]
         public void InstallLaunchesRuntimeWithInstallFolder()
         {
-            string stdout, stderr;
-            Assert.Equal(0, RunSetup("/S", out stdout, out stderr));
-            Assert.Contains("electron stand-in: " + InstallDir, stdout);
+            Assert.Equal(0, RunSetup("/S"));
+            Assert.Contains("electron stand-in: " + InstallDir, _stdout);
         }
 
         [Fact]
@@ -94,8 +92,7 @@ namespace AliceSetup.Tests
             File.Copy("/bin/sleep", oldRuntime);
             using (Process old = Process.Start(new ProcessStartInfo(oldRuntime, "60") { UseShellExecute = false }))
             {
-                string stdout, stderr;
-                Assert.Equal(0, RunSetup("/s /nolaunch", out stdout, out stderr));
+                    Assert.Equal(0, RunSetup("/s /nolaunch"));
                 Assert.True(old.WaitForExit(10000), "the old runtime still runs");
             }
             Assert.False(Directory.Exists(Path.Combine(InstallDir, "src")));
@@ -111,8 +108,7 @@ namespace AliceSetup.Tests
             Directory.CreateDirectory(RegKey("run"));
             File.WriteAllText(Path.Combine(RegKey("run"), "values.xml"), "<values><value name=\""
                 + (hadAutostart ? "com.normeto.astra" : "other") + "\" type=\"string\">old</value></values>");
-            string stdout, stderr;
-            Assert.Equal(0, RunSetup("/s /nolaunch", out stdout, out stderr));
+            Assert.Equal(0, RunSetup("/s /nolaunch"));
             Assert.Equal(Program.AppVersion, RegValue(@"uninstall/alicedesk", "DisplayVersion"));
             Assert.Equal(InstallDir, RegValue(@"uninstall/alicedesk", "InstallLocation"));
             Assert.True(int.Parse(RegValue(@"uninstall/alicedesk", "EstimatedSize")) >= 1024);
