@@ -414,6 +414,8 @@ namespace AliceSetup
             _btnClose.FlatAppearance.BorderColor = Color.FromArgb(46, 68, 76);
             _btnClose.Click += (s, e) => Close();
             Controls.Add(_btnClose);
+            // The title-bar close is held off too while the install runs, like the Close button.
+            FormClosing += (s, e) => { if (_running) e.Cancel = true; };
         }
 
         private async void OnInstallClick(object sender, EventArgs e)

@@ -92,7 +92,7 @@ namespace AliceSetup.Tests
             File.Copy("/bin/sleep", oldRuntime);
             using (Process old = Process.Start(new ProcessStartInfo(oldRuntime, "60") { UseShellExecute = false }))
             {
-                    Assert.Equal(0, RunSetup("/s /nolaunch"));
+                Assert.Equal(0, RunSetup("/s /nolaunch"));
                 Assert.True(old.WaitForExit(10000), "the old runtime still runs");
             }
             Assert.False(Directory.Exists(Path.Combine(InstallDir, "src")));
@@ -131,8 +131,11 @@ namespace AliceSetup.Tests
                     form.Show();
                     Button install = form.Controls.OfType<Button>().Single(b => b.Text == "立即安装");
                     install.PerformClick();
+                    // Close takes the same FormClosing path as the title-bar close, which waits for the install.
+                    form.Close();
                     Stopwatch clock = Stopwatch.StartNew();
                     while (install.Text != "完成" && clock.Elapsed < TimeSpan.FromSeconds(60)) { Application.DoEvents(); Thread.Sleep(20); }
+                    Assert.False(form.IsDisposed, "the window closed during the install");
                     Assert.Equal("完成", install.Text);
                     Assert.Contains(form.Controls.OfType<Label>(), l => l.Text.StartsWith("安装完成"));
                     Panel track = form.Controls.OfType<Panel>().Single(p => p.Controls.Count == 1);
