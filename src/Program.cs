@@ -437,7 +437,7 @@ namespace AliceSetup
             {
                 // The install runs on a pool thread to keep the UI responsive. The continuation
                 // resumes on the UI thread, so the controls below can be touched directly.
-                await Task.Run(new Action(DoInstallCore));
+                await Task.Run(DoInstallCore);
                 _done = true;
                 _btnInstall.Text = "完成";
                 _btnInstall.Enabled = true;
