@@ -109,9 +109,9 @@ namespace AliceSetup.Tests
             File.WriteAllText(Path.Combine(RegKey("run"), "values.xml"), "<values><value name=\""
                 + (hadAutostart ? "com.normeto.astra" : "other") + "\" type=\"string\">old</value></values>");
             Assert.Equal(0, RunSetup("/s /nolaunch"));
-            Assert.Equal(Program.AppVersion, RegValue(@"uninstall/alicedesk", "DisplayVersion"));
-            Assert.Equal(InstallDir, RegValue(@"uninstall/alicedesk", "InstallLocation"));
-            Assert.True(int.Parse(RegValue(@"uninstall/alicedesk", "EstimatedSize")) >= 1024);
+            Assert.Equal(Program.AppVersion, RegValue("uninstall/alicedesk", "DisplayVersion"));
+            Assert.Equal(InstallDir, RegValue("uninstall/alicedesk", "InstallLocation"));
+            Assert.True(int.Parse(RegValue("uninstall/alicedesk", "EstimatedSize")) >= 1024);
             Assert.Equal(hadAutostart ? "\"" + Runtime + "\" \"" + InstallDir + "\" --autostart" : null,
                 RegValue("run", "com.normeto.astra"));
         }
